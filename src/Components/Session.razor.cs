@@ -562,7 +562,7 @@ namespace ParticipantFrontend.Components
         /// </summary>
         private async Task HandleContentFilterBlock()
         {
-            _incomingMessageText.Clear();
+            await SetSystemMessageLoading(false);
             await InvokeAsync(StateHasChanged);
 
             await DisplayNewMessage(new MessageV2ViewModel

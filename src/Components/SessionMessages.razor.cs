@@ -104,12 +104,14 @@ public class SessionMessages : ComponentBase
 
         if (HasError)
         {
-            builder.OpenComponent<Alert>(24);
-            builder.AddAttribute(25, "Type", "error");
-            builder.AddAttribute(26, "Class", "reply-error");
-            builder.AddAttribute(27, "Message", "Your message could not be answered.");
-            builder.AddAttribute(28, "Action", (RenderFragment)(b => BuildButton(b, "Retry", "retry-button", Retry, false)));
+            builder.OpenElement(24, "div");
+            builder.AddAttribute(25, "class", "reply-error");
+            builder.OpenComponent<Alert>(26);
+            builder.AddAttribute(27, "Type", "error");
+            builder.AddAttribute(28, "Message", "Your message could not be answered.");
             builder.CloseComponent();
+            BuildButton(builder, "Retry", "retry-button", Retry, false);
+            builder.CloseElement();
         }
 
         if (InterviewStatus == InterviewStatus.Open && !SystemMessageLoading && Messages.LastOrDefault() is { Sender: Sender.System, IsEndOfInterviewFoundMessage: false } last)

@@ -49,6 +49,8 @@ public abstract class AppTestContext : BunitContext
     protected AppTestContext()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // AntDesign's Alert measures itself after rendering.
+        JSInterop.Setup<AntDesign.JsInterop.HtmlElement>(_ => true).SetResult(new());
         Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(
             new Dictionary<string, string?> { ["HubConnection"] = HubAddress }).Build());
         Services.AddSingleton<IAPIClient>(new APIClient(new HttpClient(Backend) { BaseAddress = new Uri("http://backend.test/api/") }));
