@@ -27,8 +27,6 @@ public class FakeBackend : HttpMessageHandler
     public static HttpResponseMessage Blocks(params IResponseBlock[] blocks) =>
         new(HttpStatusCode.OK) { Content = new StringContent(JsonSerializer.Serialize(blocks, JsonSerializerOptions.Web)) };
 
-    public int CountTo(string pathEnd) => Requests.Count(r => r.Request.RequestUri!.AbsolutePath.EndsWith(pathEnd));
-
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         Requests.Add((request, request.Content is null ? "" : await request.Content.ReadAsStringAsync(cancellationToken)));
