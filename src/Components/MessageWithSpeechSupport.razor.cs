@@ -77,7 +77,7 @@ public class MessageWithSpeechSupport : ComponentBase
         }
         catch (Exception e)
         {
-            _error = e.Message;
+            _error = e.Message.Split('\n')[0];
         }
         StateHasChanged();
     }
@@ -94,7 +94,7 @@ public class MessageWithSpeechSupport : ComponentBase
         }
         catch (Exception e)
         {
-            _error = e.Message;
+            _error = e.Message.Split('\n')[0];
         }
     }
 

@@ -43,13 +43,17 @@ window.interview_gpt = (() => {
                 for (let i = e.resultIndex; i < e.results.length; i++)
                     if (e.results[i].isFinal) transcript += e.results[i][0].transcript + ' ';
             };
-            // Recognition ends by itself after a silence: it goes on listening unless paused.
-            recognition.onend = () => { if (!paused) recognition.start(); };
+            recognition.onerror = e => { if (e.error !== 'no-speech') recognition.error = e.error; };
+            // Recognition ends by itself after a silence: it goes on listening unless paused or failed.
+            recognition.onend = () => { if (!paused && !recognition.error) recognition.start(); };
             recognition.start();
         },
-        stopRecognition: () => new Promise(resolve => {
-            recognition.onend = () => { recognition = null; resolve(transcript.trim()); };
-            recognition.stop();
+        stopRecognition: () => new Promise((resolve, reject) => {
+            const stopped = recognition;
+            recognition = null;
+            if (stopped.error) return reject(new Error('Speech recognition failed: ' + stopped.error));
+            stopped.onend = () => resolve(transcript.trim());
+            stopped.stop();
         }),
 
         startRecording: async () => {
