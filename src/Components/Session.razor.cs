@@ -364,9 +364,10 @@ namespace ParticipantFrontend.Components
 
             if (firstRender)
             {
-                // Created after the first render. The chooser's OK button, which passes it to the
-                // permission check, can only be used once the page has rendered.
-                _dotNetObjectReference = DotNetObjectReference.Create(this);
+                // Created after the first render unless the session recording already made it.
+                // The chooser's OK button, which passes it to the permission check, can only be
+                // used once the page has rendered.
+                _dotNetObjectReference ??= DotNetObjectReference.Create(this);
             }
         }
 
@@ -744,7 +745,7 @@ namespace ParticipantFrontend.Components
                     {
                         sessionId = ViewModel.SessionId,
                         projectId = ViewModel.ProjectId,
-                        instance = DotNetObjectReference.Create(this),
+                        instance = _dotNetObjectReference ??= DotNetObjectReference.Create(this),
                         hubUrl = Configuration.GetHubConnection(),
                         shouldRecordSession = ViewModel.ShouldRecordSession
                     });
@@ -887,11 +888,12 @@ namespace ParticipantFrontend.Components
         #endregion
 
         /// <summary>
-        /// Only the hub subscriptions are released here.
+        /// The hub subscriptions and the object reference handed to script are released here.
         /// </summary>
         public ValueTask DisposeAsync()
         {
             DisposeSubscriptions();
+            _dotNetObjectReference?.Dispose();
             return ValueTask.CompletedTask;
         }
     }

@@ -1,3 +1,5 @@
+using Microsoft.JSInterop;
+using ParticipantFrontend.Components;
 using Shared.API.Participant.Session.ResponseBlocks;
 using Shared.Enums;
 
@@ -37,5 +39,28 @@ public class RecordingTests : AppTestContext
         Assert.Equal(["s1", "demo", HubAddress], new[] { "sessionId", "projectId", "hubUrl" }.Select(n => Argument(initialize, n)));
         Assert.Contains(calls, c => c.Identifier == "CR_Engage_Shared.session.updateSession" && (string?)Argument(c, "promptId") == "prompt-end");
         Assert.Equal("CR_Engage_Shared.session.dispose", calls.Last().Identifier);
+    }
+
+    [Fact]
+    public async Task The_references_handed_to_script_are_released_when_the_page_goes()
+    {
+        JSInterop.Setup<string>("CR_Engage_Shared.getPermissionStatus", _ => true).SetResult("prompt");
+        var session = NewSession();
+        session.ShouldRecordSession = true;
+        session.CanChooseSpeech = true;
+        session.SpeechModeEnabled = null;
+        var page = RenderSession(session);
+        page.Find(".choose-speech-mode-button").Click();
+        page.Find(".ant-modal-footer .ant-btn-primary").Click();
+        page.WaitForAssertion(() => JSInterop.VerifyInvoke("CR_Engage_Shared.getPermissionStatus"));
+
+        await DisposeComponentsAsync();
+
+        var references = new[]
+        {
+            Argument(JSInterop.VerifyInvoke("CR_Engage_Shared.session.initialize"), "instance"),
+            JSInterop.VerifyInvoke("CR_Engage_Shared.getPermissionStatus").Arguments[1]
+        };
+        Assert.All(references, r => Assert.Throws<ObjectDisposedException>(() => ((DotNetObjectReference<Session>)r!).Value));
     }
 }
