@@ -89,4 +89,21 @@ public abstract class AppTestContext : BunitContext
         session.Find("textarea.reply-text").Input(text);
         session.Find(button).Click();
     }
+
+    /// <summary>
+    /// Renders an undecided session and presses Speak, then OK, with the microphone in the given state.
+    /// </summary>
+    protected IRenderedComponent<Session> ChooseSpeech(string permission, bool record = false)
+    {
+        JSInterop.Setup<string>("CR_Engage_Shared.getPermissionStatus", _ => true).SetResult(permission);
+        var session = NewSession();
+        session.CanChooseSpeech = true;
+        session.SpeechModeEnabled = null;
+        session.ShouldRecordSession = record;
+        var page = RenderSession(session);
+
+        page.Find(".choose-speech-mode-button").Click();
+        page.Find(".ant-modal-footer .ant-btn-primary").Click();
+        return page;
+    }
 }

@@ -44,14 +44,7 @@ public class RecordingTests : AppTestContext
     [Fact]
     public async Task The_references_handed_to_script_are_released_when_the_page_goes()
     {
-        JSInterop.Setup<string>("CR_Engage_Shared.getPermissionStatus", _ => true).SetResult("prompt");
-        var session = NewSession();
-        session.ShouldRecordSession = true;
-        session.CanChooseSpeech = true;
-        session.SpeechModeEnabled = null;
-        var page = RenderSession(session);
-        page.Find(".choose-speech-mode-button").Click();
-        page.Find(".ant-modal-footer .ant-btn-primary").Click();
+        var page = ChooseSpeech("prompt", record: true);
         page.WaitForAssertion(() => JSInterop.VerifyInvoke("CR_Engage_Shared.getPermissionStatus"));
 
         await DisposeComponentsAsync();

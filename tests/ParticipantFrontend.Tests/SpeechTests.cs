@@ -5,19 +5,6 @@ namespace ParticipantFrontend.Tests;
 
 public class SpeechTests : AppTestContext
 {
-    private IRenderedComponent<Session> ChooseSpeech(string permission)
-    {
-        JSInterop.Setup<string>("CR_Engage_Shared.getPermissionStatus", _ => true).SetResult(permission);
-        var session = NewSession();
-        session.CanChooseSpeech = true;
-        session.SpeechModeEnabled = null;
-        var page = RenderSession(session);
-
-        page.Find(".choose-speech-mode-button").Click();
-        page.Find(".ant-modal-footer .ant-btn-primary").Click();
-        return page;
-    }
-
     [Fact]
     public void Speaking_with_the_microphone_allowed_tells_the_backend_once_and_closes_the_chooser()
     {
