@@ -45,7 +45,7 @@ public class SessionClient : SharedFrontend.InternalAPI.BaseClient, ISessionClie
 
     public async Task<CreateSessionResponse?> Create(string projectId, CreateSessionRequest request)
     {
-        return await APIClient.CallApi<CreateSessionResponse>($"session/{projectId}/enter", request, HttpMethod.Post);
+        return await APIClient.CallApi<CreateSessionResponse>($"{ControllerEndpoint}/{projectId}/enter", request, HttpMethod.Post);
     }
 
     /// <summary>
@@ -54,22 +54,22 @@ public class SessionClient : SharedFrontend.InternalAPI.BaseClient, ISessionClie
     /// </summary>
     public async Task<IAsyncEnumerable<ResponseBlocks.IResponseBlock>?> Reply(string sessionId, ReplyRequest request)
     {
-        return await APIClient.CallApiStream($"session/{sessionId}/reply", request, HttpMethod.Post);
+        return await APIClient.CallApiStream($"{ControllerEndpoint}/{sessionId}/reply", request, HttpMethod.Post);
     }
 
     public async Task<IAsyncEnumerable<ResponseBlocks.IResponseBlock>?> Clarify(string sessionId, ClarifyRequest request)
     {
-        return await APIClient.CallApiStream($"session/{sessionId}/clarify", request, HttpMethod.Post);
+        return await APIClient.CallApiStream($"{ControllerEndpoint}/{sessionId}/clarify", request, HttpMethod.Post);
     }
 
     public async Task<EmptyResponse?> ChooseSpeechMode(string sessionId, ChooseSpeechInterviewModeRequest request)
     {
-        return await APIClient.CallApi<EmptyResponse>($"session/{sessionId}/speech", request, HttpMethod.Post);
+        return await APIClient.CallApi<EmptyResponse>($"{ControllerEndpoint}/{sessionId}/speech", request, HttpMethod.Post);
     }
 
     public async Task<IAsyncEnumerable<ResponseBlocks.IResponseBlock>?> RegenerateLastResearcher(string messageId)
     {
-        return await APIClient.CallApiStream($"session/{messageId}/regenerateLastResearcher", null, HttpMethod.Post);
+        return await APIClient.CallApiStream($"{ControllerEndpoint}/{messageId}/regenerateLastResearcher", null, HttpMethod.Post);
     }
 
     /// <summary>
