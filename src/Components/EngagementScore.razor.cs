@@ -68,11 +68,7 @@ public class EngagementScore : ComponentBase
     /// </summary>
     protected override void OnParametersSet() {
         
-        var (color, iconName, tooltipText) = GetEngagementScoreProperties(Score);
-        
-        _color = color;
-        _iconName = iconName;
-        _tooltipText = tooltipText;
+        (_color, _iconName, _tooltipText) = GetEngagementScoreProperties(Score);
 
     }
 
