@@ -150,7 +150,7 @@ namespace ParticipantFrontend.Components
                 builder.OpenComponent<Alert>(62);
                 builder.AddAttribute(63, "Type", "info");
                 builder.AddAttribute(64, "Banner", true);
-                builder.AddAttribute(65, "ShowIcon", (bool?)false);
+                builder.AddAttribute(65, "ShowIcon", false);
                 builder.AddAttribute(66, "MessageTemplate", (RenderFragment)BuildPreviewBanner);
                 builder.CloseComponent();
             }
