@@ -441,12 +441,10 @@ namespace ParticipantFrontend.Components
 
         private async Task DisplayNewTentativeMessage(ClarifyRequest request)
         {
-            var text = request.Text;
-
             var newMessage = new MessageV2ViewModel
             {
                 Sender = Sender.Participant,
-                Text = text,
+                Text = request.Text,
                 MessageV2Id = TentativeMessageId,
                 CreatedAt = DateTime.MinValue,
                 ConversationPart = ConversationPart.Clarify,
